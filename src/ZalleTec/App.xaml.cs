@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
+using MsiGen.Core;
 
 using ExtensionMethods = Worms.Tools.ExtensionMethods;
 
