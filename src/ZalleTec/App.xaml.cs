@@ -39,6 +39,11 @@ ZalleTec.exe commands:
 		[return: MarshalAs(UnmanagedType.Bool)]
 		static extern bool FreeConsole();
 
+		public App()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Expect100Continue is off, so requests send their body at once instead of waiting for a
 		/// 100-Continue reply.
