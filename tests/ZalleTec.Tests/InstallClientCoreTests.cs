@@ -56,13 +56,13 @@ namespace ZalleTec.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        static string[] RunInstall(InstallClientCore core, string file, bool interactive, bool downgrade)
+        string[] RunInstall(string file, bool interactive, bool downgrade)
         {
             var record = Path.GetTempFileName();
             File.Delete(record);
             Environment.SetEnvironmentVariable("MSIEXEC_ARGS_FILE", record);
 
-            core.Install(file, interactive, downgrade);
+            core_.Install(file, interactive, downgrade);
             var clock = Stopwatch.StartNew();
             while (!File.Exists(record) && clock.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(50);
             var args = File.ReadAllLines(record);
@@ -73,11 +73,11 @@ namespace ZalleTec.Tests
         [Fact]
         public void InstallRunsMsiexecWithTheChosenOptions()
         {
-            Assert.Equal(new[] { "/i", "/tmp/Set 1.msi" }, RunInstall(core_, "/tmp/Set 1.msi", true, false));
+            Assert.Equal(new[] { "/i", "/tmp/Set 1.msi" }, RunInstall("/tmp/Set 1.msi", true, false));
 
             SetRegistry(UpdaterKey, "LogEnable", 1);
             Assert.Equal(new[] { "/i", "/tmp/Set 1.msi", "/l*", "logs/Installer.log", "REINSTALLMODE=amus", "/qb" },
-                RunInstall(core_, "/tmp/Set 1.msi", false, true));
+                RunInstall("/tmp/Set 1.msi", false, true));
             Directory.Delete("logs");
         }
     }
