@@ -147,15 +147,14 @@ namespace ZalleTec
         }
 
         /// <summary>
-        /// Closes 1/30 of the remaining gap each second, using integer division. For example, 10
-        /// goes to 12 (90/30=3 gives 13? no: 10+3=13), and once the gap is under 30 the step is 0,
-        /// so the bar stalls below 95.
+        /// Closes 1/30 of the remaining gap each second, and at least 1, so the estimate creeps up
+        /// to 95 and stops there.
         /// </summary>
         private void TimerTick_(object sender, EventArgs e)
         {
             if (DownloadProgress >= 10 && DownloadProgress < 95)
             { 
-                DownloadProgress += (100 -DownloadProgress) / 30;
+                DownloadProgress += Math.Max(1, (100 -DownloadProgress) / 30);
             }
         }
 
