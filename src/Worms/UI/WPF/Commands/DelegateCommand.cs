@@ -68,9 +68,9 @@ namespace Worms.UI.WPF.Commands
 		}
 
 		/// <summary>
-		/// Requires a parameter castable to T. A null value-type parameter is not special-cased
-		/// here.
+		/// Requires a parameter castable to T. A null parameter runs with default(T), so a
+		/// value-type command enabled without a parameter does not throw.
 		/// </summary>
-		void System.Windows.Input.ICommand.Execute(object parameter) { Execute((T)parameter); }
+		void System.Windows.Input.ICommand.Execute(object parameter) { Execute(parameter == null ? default(T) : (T)parameter); }
 	}
 }

@@ -59,6 +59,6 @@ namespace Worms.UI.WPF.Commands
             return CanExecute((T)parameter);
         }
 
-        async void ICommand.Execute(object parameter) => await Execute((T)parameter);
+        async void ICommand.Execute(object parameter) => await Execute(parameter == null ? default(T) : (T)parameter);
     }
 }
