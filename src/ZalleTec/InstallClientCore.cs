@@ -132,6 +132,13 @@ namespace ZalleTec
                     if (cxn.ProxyMode == ProxyModeEnum.ProxyDefault)
                     {
                         WebRequest.DefaultWebProxy = null;
+                        // The failed call faults the channel, so the retry needs a new one.
+                        clientProxy_.Abort();
+                        clientProxy_ = new UpdaterServiceProxy(binding, endpointAddress);
+                        clientProxy_.ClientCredentials.UserName.UserName = cxn.ClientId;
+                        clientProxy_.ClientCredentials.UserName.Password = cxn.LicenseKey;
+                        clientProxy_.ClientCredentials.ServiceCertificate.Authentication.CertificateValidationMode =
+                            X509CertificateValidationMode.ChainTrust;
                         installationSets_ = clientProxy_.GetInstallationSets();
                     }
                     else
@@ -176,7 +183,7 @@ namespace ZalleTec
             streamBinding.ReceiveTimeout = new TimeSpan(0, 10, 0);
             streamBinding.SendTimeout = new TimeSpan(0, 10, 0);
 
-            var streamEndpointAddress = new EndpointAddress(new Uri(cxn.ServerUrl.TrimEnd() + "/stream"), new AddressHeader[] {});
+            var streamEndpointAddress = new EndpointAddress(new Uri(cxn.ServerUrl.TrimEnd().TrimEnd('/') + "/stream"), new AddressHeader[] {});
             streamClientProxy_ = new UpdaterStreamServiceProxy(streamBinding, streamEndpointAddress);
 
             return true;
@@ -190,12 +197,15 @@ namespace ZalleTec
                 try
                 {
                     clientProxy_.Close();
+                    streamClientProxy_?.Close();
                 }
                 catch
                 {
                     clientProxy_.Abort();
+                    streamClientProxy_?.Abort();
                 }
                 clientProxy_ = null;
+                streamClientProxy_ = null;
             }
         }
 
@@ -224,6 +234,7 @@ namespace ZalleTec
                         args += " /l* Installer.log";
                     }
                 }
+                key?.Close();
             }
             catch (Exception ex)
             {
@@ -263,25 +274,28 @@ namespace ZalleTec
                 var ss = result as SizedStream;
                 if (useStream && ss != null)
                 {
-                    FileStream fs = File.OpenWrite(destination);
-                    byte[] buffer = new byte[8192];
-                    int bytesRead;
-                    long totalRead = 0;
-                    while ((bytesRead = ss.Stream.Read(buffer, 0, buffer.Length)) > 0)
+                    using (ss.Stream)
+                    using (FileStream fs = File.Create(destination))
                     {
-                        if (worker.CancellationPending)
+                        byte[] buffer = new byte[8192];
+                        int bytesRead;
+                        long totalRead = 0;
+                        while ((bytesRead = ss.Stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            log_.Debug("User cancelled operation");
-                            e.Cancel = true;
-                            fs.Close();
-                            File.Delete(destination);
-                            return;
+                            if (worker.CancellationPending)
+                            {
+                                log_.Debug("User cancelled operation");
+                                e.Cancel = true;
+                                fs.Close();
+                                File.Delete(destination);
+                                return;
+                            }
+                            fs.Write(buffer, 0, bytesRead);
+                            totalRead += bytesRead;
+                            worker.ReportProgress((int)((80 * totalRead) / ss.Length) + 10);
                         }
-                        fs.Write(buffer, 0, bytesRead);
-                        totalRead += bytesRead;
-                        worker.ReportProgress((int)((80 * totalRead) / ss.Length) + 10);
+                        fs.Close();
                     }
-                    fs.Close();
                 }
                 else
                 {
@@ -363,6 +377,7 @@ namespace ZalleTec
             {
                 var version = new Version((string)key.GetValue("Version", "0.0.0.0"));
                 log_.Info(string.Format("Version {0} found for {1} found in {2}", version, product, hive.Name));
+                key.Close();
                 return version;
             }
             return null;
