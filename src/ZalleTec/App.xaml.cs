@@ -134,8 +134,6 @@ ZalleTec.exe commands:
 						returnCode = -1;
 						return;
 				}
-
-				installClientCore.Disconnect();
 			}
 			catch (Exception ex)
 			{
@@ -144,6 +142,7 @@ ZalleTec.exe commands:
 			}
 			finally
 			{
+				installClientCore.Disconnect();
 				FreeConsole();
 				Shutdown(returnCode);
 			}

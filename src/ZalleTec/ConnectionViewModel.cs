@@ -103,6 +103,7 @@ namespace ZalleTec
                 // which may differ from what was just typed.
                 var regKey = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", false);
                 var clID = regKey != null ? (string)(regKey.GetValue("ClientID")) : "<not set>";
+                regKey?.Close();
                 var ver = Assembly.GetExecutingAssembly().GetName().Version;
                 installClientCore_.LogToServer($"[{clID}] Updater version: {ver}, Running in interactive mode" );
 

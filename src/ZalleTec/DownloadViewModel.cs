@@ -61,18 +61,18 @@ namespace ZalleTec
         }
 
         /// <summary>
-        /// The timer is never stopped and only moves progress between 10 and 95, so real progress
-        /// reports still set the start and the end.
+        /// The timer stops when the download completes and only moves progress between 10 and 95,
+        /// so real progress reports still set the start and the end.
         /// </summary>
         public void StartDownload(Guid installationSetId, string filename, bool useStream)
         {
             installWorker_.RunWorkerAsync(new WorkerParams() { InstallationSetId = installationSetId, DownloadDestination = filename, UseStream= useStream });
             if (!useStream)
             {
-                var timer = new DispatcherTimer();
-                timer.Tick += TimerTick_;
-                timer.Interval = new TimeSpan(0, 0, 1);
-                timer.Start();
+                timer_ = new DispatcherTimer();
+                timer_.Tick += TimerTick_;
+                timer_.Interval = new TimeSpan(0, 0, 1);
+                timer_.Start();
             }
         }
 
@@ -109,6 +109,7 @@ namespace ZalleTec
         /// </summary>
         private void OnDownloadCompleted_(object sender, RunWorkerCompletedEventArgs e)
         {
+            timer_?.Stop();
             if (e.Error != null)
             {
                 DownloadProgress = 0;
@@ -159,6 +160,7 @@ namespace ZalleTec
         }
 
         DelegateCommand cancelCommand_;
+        DispatcherTimer timer_;
         int downloadProgress_;
         string downloadDetails_;
         readonly BackgroundWorker installWorker_;

@@ -50,8 +50,8 @@ namespace ZalleTec
             {
                 try
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", false);
-                    useStream_ = (key != null && (int)key.GetValue("DisableStreamTransfer", 0) == 0);
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", false))
+                        useStream_ = (key == null || (int)key.GetValue("DisableStreamTransfer", 0) == 0);
                 }
                 catch (Exception e)
                 {

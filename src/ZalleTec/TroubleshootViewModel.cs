@@ -41,10 +41,12 @@ namespace ZalleTec
             {
                 try
                 {
-                    var key = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", false);
-                    if (key != null)
+                    using (var key = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", false))
                     {
-                        return (int) key.GetValue("DisableStreamTransfer", 0) > 0;
+                        if (key != null)
+                        {
+                            return (int) key.GetValue("DisableStreamTransfer", 0) > 0;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -57,12 +59,14 @@ namespace ZalleTec
             {
                 try
                 {
-                    var key = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", true);
-                    if (key != null)
+                    using (var key = Registry.CurrentUser.OpenSubKey("Software\\JALLERA\\Updater", true))
                     {
-                        key.SetValue("DisableStreamTransfer", value ? 1 : 0);
+                        if (key != null)
+                        {
+                            key.SetValue("DisableStreamTransfer", value ? 1 : 0);
+                        }
                     }
-                    RaisePropertyChanged("DisableStreamTransfer");
+                    RaisePropertyChanged("StreamingDisabled");
                 }
                 catch (Exception ex)
                 {
@@ -208,6 +212,7 @@ namespace ZalleTec
                         worker.ReportProgress(90, "  Updater service is reachable.\n");
                     }
                 }
+                response.Close();
             }
             catch (Exception ex)
             {
