@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Threading;
 using MsiGen.Core;
 
-using ExtensionMethods = Worms.Tools.ExtensionMethods;
+using Worms.Tools.ExtensionMethods;
 
 using NLog;
 using NLog.Layouts;
@@ -86,7 +86,7 @@ ZalleTec.exe commands:
 
 			AttachConsole(-1);
 			
-			if (ExtensionMethods.StringExtensions.IsInCI(e.Args[0], "/?", "/help"))
+			if (e.Args[0].IsInCI("/?", "/help"))
 			{
 				Console.WriteLine(HelpText);
 				
@@ -111,8 +111,7 @@ ZalleTec.exe commands:
 				// The product is read only when there are exactly two arguments. Otherwise it
 				// stays null and /check and /update throw.
 				var product = e.Args.Length == 2 ? e.Args[1] : null;
-				var b = installClientCore.ConnectToHost(connectionData);
-				if (!b)
+				if (!installClientCore.ConnectToHost(connectionData))
 				{
 					logger_.Warn("Unable to connect to host. Please run the ZalleTec in interactive mode to check your settings.");
 					returnCode = -1;
@@ -153,7 +152,7 @@ ZalleTec.exe commands:
 		/// </summary>
 		private int CheckForUpdates_(InstallClientCore installClientCore, string product, string clientId)
 		{
-			if (ExtensionMethods.StringExtensions.IsNullOrWhiteSpace(product))
+			if (product.IsNullOrWhiteSpace())
 				throw new ArgumentException("Product must be specified");
 
 			InstallationSet availableSet = null;
@@ -195,7 +194,7 @@ ZalleTec.exe commands:
 		/// </summary>
 		private void RunUpdate_(InstallClientCore installClientCore, string product, ConnectionData connectionData)
 		{
-			if (ExtensionMethods.StringExtensions.IsNullOrWhiteSpace(product))
+			if (product.IsNullOrWhiteSpace())
 				throw new ArgumentException("Product must be specified");
 			
 			InstallationSet availableSet = installClientCore.GetLatestAvailableInstallSet(product);
