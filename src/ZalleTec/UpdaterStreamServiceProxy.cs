@@ -8,7 +8,7 @@ namespace ZalleTec
 {
     class UpdaterStreamServiceProxy : ClientBase<IUpdaterStreamService>, IUpdaterStreamService
     {
-        #region IUpdaterService Members
+        #region IUpdaterStreamService Members
         
         public UpdaterStreamServiceProxy(string endpointName) : base(endpointName)
         {
