@@ -87,11 +87,11 @@ namespace ZalleTec
 			// without asking.
 			if (selectedSet.Version < InstalledVersion)
 			{
-				var r = MessageBox.Show("The selected installation set is older than the currently installed version.\nProceed?", 
+				var result = MessageBox.Show("The selected installation set is older than the currently installed version.\nProceed?", 
 					"Are you sure?", 
 					MessageBoxButton.OKCancel);
 
-				if (r == MessageBoxResult.Cancel)
+				if (result == MessageBoxResult.Cancel)
 					return;
 			}
 
