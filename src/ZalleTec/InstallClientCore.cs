@@ -294,7 +294,6 @@ namespace ZalleTec
                             totalRead += bytesRead;
                             worker.ReportProgress((int)((80 * totalRead) / ss.Length) + 10);
                         }
-                        fs.Close();
                     }
                 }
                 else
